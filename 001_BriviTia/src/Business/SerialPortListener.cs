@@ -372,7 +372,7 @@ namespace BriviTia.Business
         }
         public void SetZero()
         {
-            SendCommand(ModBusMessage.Functions.GetWeight);
+            SendCommand(ModBusMessage.Functions.SetZero);
         }
         public void Calibrate()
         {
