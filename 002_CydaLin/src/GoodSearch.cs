@@ -201,6 +201,8 @@ namespace CydaLin
                 _myConnection.Close();
 
                 dgGoods.DataSource = DtGoods;
+                // A new table gives the grid new columns, so their headers are set again.
+                SetDataGridCol();
             }
             catch (Exception exception)
             {
