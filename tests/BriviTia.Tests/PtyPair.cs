@@ -17,6 +17,16 @@ namespace BriviTia.Tests
         public string App => Path.Combine(folder, "app");
         public string Device => Path.Combine(folder, "device");
 
+        /// <summary>
+        /// DataReceived runs on the thread pool, and the scale's listener sleeps there for 5 s
+        /// after a Reset reply; with several ports open at once the pool would start threads too
+        /// slowly.
+        /// </summary>
+        static PtyPair()
+        {
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
         public PtyPair()
         {
             socat = Process.Start("socat", $"pty,raw,echo=0,link={App} pty,raw,echo=0,link={Device}");

@@ -4,6 +4,10 @@ using System.Windows.Forms;
 using SqlServerStandIn;
 using Xunit;
 
+// Mono's Windows Forms keeps one X11 connection for the process: forms on two test threads at
+// once can crash it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CydaLin.Tests
 {
     static class Ui
