@@ -18,13 +18,12 @@ namespace PaymentTerminalStandIn
         private readonly StringBuilder pending = new StringBuilder();
         private readonly string cardNumber;
         private int stan;
-
-        public long Balance { get; private set; }
+        private long balance;
 
         public PaymentTerminal(string portName, string cardNumber, long balance)
         {
             this.cardNumber = cardNumber;
-            Balance = balance;
+            this.balance = balance;
             port = new SerialPort(portName, 115200);
             port.DataReceived += (sender, e) => OnData();
             port.Open();
@@ -53,12 +52,12 @@ namespace PaymentTerminalStandIn
             string type = request[4], amount = request[5];
             if (type != "2")
             {
-                Balance -= long.Parse(amount);
+                balance -= long.Parse(amount);
             }
             stan++;
             string reply = string.Join("|", type, request[0], request[2], request[3],
                 stan.ToString(), stan.ToString().PadLeft(12, '0'), "0", amount,
-                DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), cardNumber, Balance.ToString()) + "#";
+                DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), cardNumber, balance.ToString()) + "#";
             port.Write(reply);
         }
 
