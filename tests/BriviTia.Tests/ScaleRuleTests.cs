@@ -20,6 +20,11 @@ namespace BriviTia.Tests
 
             Assert.False(scale.DoTare());
             Assert.Equal(1.0, scale.Tare);
+
+            scale.Weight = 0.5;
+            Assert.False(scale.WeightIsValid);
+            scale.Weight = 1.5;
+            Assert.True(scale.WeightIsValid);
         }
 
         [Fact]
@@ -35,6 +40,12 @@ namespace BriviTia.Tests
             Assert.Equal(0, scale.Tare);
             Assert.Equal(scale.Weight, scale.DisplayWeight);
             Assert.Equal("Weight", changed);
+
+            scale.Weight = 1.0;
+            scale.DoTare();
+            scale.Weight = 1.5;
+            Assert.True(scale.ClearTare());
+            Assert.Equal(1.5, scale.DisplayWeight);
         }
 
         [Fact]

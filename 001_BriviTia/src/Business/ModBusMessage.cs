@@ -157,7 +157,8 @@ namespace BriviTia.Business
 
             try
             {
-                Function = (Functions)Enum.Parse(typeof(Functions), rawMessage[1].ToString());
+                // GetName gives null for a byte that no function has, and Parse then throws.
+                Function = (Functions)Enum.Parse(typeof(Functions), Enum.GetName(typeof(Functions), rawMessage[1]));
             }
             catch (Exception)
             {

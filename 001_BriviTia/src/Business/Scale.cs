@@ -47,13 +47,13 @@ namespace BriviTia.Business
             get { return weight; }
             set
             {
-                // Both checks below run before the new value is stored, so they see the previous
+                // The CanAddItem check runs before the new value is stored, so it sees the previous
                 // reading.
                 if (!CanAddItem && Math.Abs(LastRegisteredWeight - DisplayWeight) >= ScalePrecision)
                 {
                     CanAddItem = true;
                 }
-                if (weight < tare)
+                if (value < tare)
                 {
                     WeightIsValid = false;
                 }
@@ -142,7 +142,7 @@ namespace BriviTia.Business
                 double difAmount = 0;
                 if (DisplayWeight > 0)
                 {
-                    difAmount = Tare;
+                    difAmount = weight;
                 }
                 else
                 {

@@ -135,9 +135,9 @@ namespace BriviTia.Business
             }
             catch (Exception)
             {
-                // On any exception, unread input is discarded.
+                // On any exception, unread input and the leftover bytes are discarded.
                 port.ReadExisting();
-                bufferReminder = new byte[50];
+                bufferReminder = new byte[0];
             }
 
 
