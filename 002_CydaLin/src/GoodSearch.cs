@@ -237,6 +237,10 @@ namespace CydaLin
             {
                 components.Dispose();
             }
+            if (disposing && (_myConnection != null))
+            {
+                _myConnection.Dispose();
+            }
             base.Dispose(disposing);
         }
 

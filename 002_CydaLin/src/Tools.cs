@@ -27,6 +27,7 @@ namespace CydaLin
                     {
                         MessageBox.Show(currentPath + " مسیر فایل یافت نشد");
                         Application.Exit();
+                        Environment.Exit(0);
                     }
                     // The file is split on ';'. Fields 2, 3, 4 and 5 are used after dropping their
                     // first 10, 11, 18 and 14 characters.
@@ -44,7 +45,7 @@ namespace CydaLin
 
                     // A non-empty Year registry value replaces the database name read from the
                     // file.
-                    var year = rkey == null ? string.Empty : rkey.GetValue("Year").ToString();
+                    var year = rkey == null ? string.Empty : rkey.GetValue("Year", string.Empty).ToString();
                     _connectionString = "Server=" + txt[5].Substring(14, txt[5].Length - 14) +
                                         (year.Length > 0
                                             ? ";DataBase=" + year

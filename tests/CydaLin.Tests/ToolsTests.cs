@@ -19,8 +19,7 @@ namespace CydaLin.Tests
 
     public class ToolsTests
     {
-        [Fact]
-        public void ConnectionString_IsBuiltFromProviderTxt()
+        private static string RunProgram(string home)
         {
             // The test host runs a shadow copy; the program is the one in the build folder.
             string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CydaLin.Tests.exe");
@@ -30,10 +29,31 @@ namespace CydaLin.Tests
                 RedirectStandardOutput = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (home != null) start.EnvironmentVariables["HOME"] = home;
             using (Process run = Process.Start(start))
             {
                 Assert.True(run.WaitForExit(30000));
-                Assert.Equal("Server=127.0.0.1,14330;DataBase=Shop;Uid=sa;Pwd=shop", run.StandardOutput.ReadToEnd());
+                return run.StandardOutput.ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void ConnectionString_IsBuiltFromProviderTxt()
+        {
+            const string fromFile = "Server=127.0.0.1,14330;DataBase=Shop;Uid=sa;Pwd=shop";
+            Assert.Equal(fromFile, RunProgram(null));
+
+            // Mono keeps the user's registry in folders under HOME: an empty folder is a Year key
+            // that holds no Year value, which leaves the file's database.
+            string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(home, ".mono/registry/CurrentUser/software/vb and vba program settings/retail/year"));
+            try
+            {
+                Assert.Equal(fromFile, RunProgram(home));
+            }
+            finally
+            {
+                Directory.Delete(home, true);
             }
         }
 
