@@ -140,8 +140,7 @@ namespace CyteMex
 
         /// <summary>
         /// Drops any earlier port before building a new one, so calling this twice does not leave
-        /// two handlers attached. It returns true even when Open fails, because Open's result is
-        /// ignored.
+        /// two handlers attached. It returns false when Open fails.
         /// </summary>
         public bool InitComminication()
         {
@@ -164,9 +163,7 @@ namespace CyteMex
             _serial.PortName = _portName;
 
             _serial.OnReceive += new SerialPortInterface.DataReceivedEventHandler(myDataReceive);
-            _serial.Open();
-
-            flag = true;
+            flag = _serial.Open();
 
             return flag;
         }
@@ -198,8 +195,8 @@ namespace CyteMex
             if (strlist.Length >= 11)
             {
                 int ti = -1;
-                // If the type or status field is not a number, TryParse leaves 0, so a bad type
-                // reads as Sale and a bad status reads as Success (0).
+                // If the type field is not a number, TryParse leaves 0, so a bad type reads as Sale.
+                // A status field that is not a number reads as -1 (Error).
                 int.TryParse(strlist[0], out ti);
                 _Type = (PaymentType)ti;
                 _serianNo = strlist[1];
@@ -209,7 +206,7 @@ namespace CyteMex
                 _rrn = strlist[5];
 
                 i = -1;
-                int.TryParse(strlist[6], out i);
+                if (!int.TryParse(strlist[6], out i)) { i = -1; }
                 _resCode = i;
                 _amount = strlist[7];
                 _datetime = strlist[8];
@@ -268,18 +265,16 @@ namespace CyteMex
             // length(2)|merchant(15)|terminal(8)|type|amount(12)|saleID length(2)|saleID|. PadLeft
             // never truncates, so longer values go out at full length.
             string reqStr = _serianNo.PadLeft(12, '0') + "|";
-            // The length prefix is taken from the untrimmed merchant number while the value itself
-            // is trimmed, so surrounding spaces make the two disagree.
-            reqStr += _merchantNo.Length.ToString().Trim().PadLeft(2, '0') + "|";
+            reqStr += _merchantNo.Trim().Length.ToString().PadLeft(2, '0') + "|";
             reqStr += _merchantNo.Trim().PadLeft(15, '0') + "|";
             reqStr += _terminalNo.Trim().PadLeft(8, '0') + "|";
             reqStr += ts + "|";
             reqStr += _amount.Trim().PadLeft(12, '0') + "|";
-            reqStr += _saleID.Length.ToString().Trim().PadLeft(2, '0') + "|";
+            reqStr += _saleID.Trim().Length.ToString().PadLeft(2, '0') + "|";
             reqStr += _saleID.Trim() + "|";
 
-            // Status and Error are preset to a failure here and cleared only once Send has been
-            // called, so any early exit leaves them showing failure.
+            // Status and Error are preset to a failure here and Error is cleared only once Send has
+            // written the request, so any early exit leaves them showing failure.
             _resCode = -1;
             _des = "Can not sending request on serial port " + (_serial != null ? _serial.PortName : _portName);
             try
@@ -287,12 +282,10 @@ namespace CyteMex
                 if (_serial != null)
                 {
                     // Open reports failure by returning false instead of throwing, so Send may
-                    // still find the port closed; its false result is not checked, and flag is set
-                    // anyway.
+                    // still find the port closed; then Send returns false and the failure stays.
                     if (!_serial.IsOpen()) { _serial.Open(); }
-                    _serial.Send(reqStr);
-                    flag = true;
-                    _des = "";
+                    flag = _serial.Send(reqStr);
+                    if (flag) { _des = ""; }
                 }
                 else
                 {
@@ -387,8 +380,8 @@ namespace CyteMex
                 _serialPort.Parity = _parity;
                 _serialPort.PortName = _portName;
                 _serialPort.StopBits = _stopBits;
-                // Every call to Open adds another handler without removing the old one, so
-                // reopening the same instance would deliver each chunk twice.
+                // The handler is removed first, so reopening after a failed Open leaves one attached.
+                _serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(_serialPort_DataReceived);
                 _serialPort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(_serialPort_DataReceived);
                 _serialPort.Open();
             }catch{

@@ -77,7 +77,7 @@ namespace CyteMex.Tests
         }
 
         [Fact]
-        public void LocalChecks_RefuseBeforeSending()
+        public void LocalChecksAndAMissingPort_RefuseThePayment()
         {
             void Refused(Serial serial, int status, string error)
             {
@@ -100,6 +100,9 @@ namespace CyteMex.Tests
             noTerminal.TerminalNo = "";
             Refused(noTerminal, -4, "Invalid Terminal Number");
             Refused(NewSerial("/dev/none", "100"), -1, "Serial Comminication is not init");
+            var missingPort = NewSerial("/dev/none", "100");
+            Assert.False(missingPort.InitComminication());
+            Refused(missingPort, -1, "Can not sending request on serial port /dev/none");
         }
 
         [Fact]
@@ -118,10 +121,11 @@ namespace CyteMex.Tests
 
         /// <summary>
         /// The test plays the terminal on the device end: it checks the request's layout, then
-        /// writes a short reply, and a whole one in two parts.
+        /// writes a short reply, one with a status that is not a number, and a whole one in two
+        /// parts.
         /// </summary>
         [Fact]
-        public void RawReplies_ShortOneIsAnErrorAndSplitOneIsJoined()
+        public void RawReplies_ShortOneAndBadStatusAreErrors_SplitOneIsJoined()
         {
             using (var pty = new PtyPair())
             using (var device = new SerialPort(pty.Device, 115200) { ReadTimeout = 2000 })
@@ -141,6 +145,11 @@ namespace CyteMex.Tests
                 device.Write("1|000000000001|000000000012345#");
                 Assert.True(replies.Wait(2000));
                 Assert.Equal("Error terminal data", serial.Error);
+                Assert.Equal(-1, serial.Status);
+
+                device.Write("1|000000000001|000000000012345|00001234|6|000000000006|X|000000025000|2026/01/01 10:00:00|" + Card + "|5000#");
+                Assert.True(replies.Wait(2000));
+                Assert.Equal("6", serial.Stan);
                 Assert.Equal(-1, serial.Status);
 
                 device.Write("1|000000000001|000000000012345|00001234|7|");
