@@ -107,10 +107,10 @@ namespace BriviTia.Business
         /// <summary>
         /// Constructor for generating a sending message
         /// </summary>
-        /// <param name="currentDunction"></param>
-        public ModBusMessage(Functions currentDunction)
+        /// <param name="currentFunction"></param>
+        public ModBusMessage(Functions currentFunction)
         {
-            InitializeSendMessage(currentDunction);
+            InitializeSendMessage(currentFunction);
         }
 
         private void InitializeSendMessage(Functions currentFunction)
@@ -211,9 +211,7 @@ namespace BriviTia.Business
             {
 
 
-                ushort ctext = Crc16.ComputeCrc(CRCData);
-
-                ushort calculatedCRCAsShort = ctext;
+                ushort calculatedCRCAsShort = Crc16.ComputeCrc(CRCData);
                 ushort inputCRCAsShort = BitConverter.ToUInt16(CRC, 0);
 
                 return calculatedCRCAsShort == inputCRCAsShort;

@@ -19,7 +19,7 @@ namespace BriviTia.Business
 
         private System.Timers.Timer functionTimer;
 
-        byte[] bufferReminder;
+        byte[] bufferRemainder;
         private int lastRealData;
 
         public Scale Scale { get; private set; }
@@ -35,9 +35,9 @@ namespace BriviTia.Business
         /// <summary>
         /// The port is opened and Reset is sent synchronously on the constructing thread.
         /// </summary>
-        public SerialPortListener( Scale currentScale, string comPortName, bool functionTimerEnbaled = false, int functionTimerInterval = 250, StopBits stopBits = StopBits.One, Parity parity = Parity.None, int baudrate = 115200, int dataBits = 8)
+        public SerialPortListener( Scale currentScale, string comPortName, bool functionTimerEnabled = false, int functionTimerInterval = 250, StopBits stopBits = StopBits.One, Parity parity = Parity.None, int baudrate = 115200, int dataBits = 8)
         {
-            bufferReminder = new byte[0];
+            bufferRemainder = new byte[0];
 
             Scale = currentScale;
 
@@ -55,7 +55,7 @@ namespace BriviTia.Business
             // System.Timers.Timer.Stop clears Enabled, so an enabled timer ends up configured but
             // stopped. Polling starts only in StartReadingWeight, after a Reset reply.
             functionTimer = new System.Timers.Timer();
-            if (functionTimerEnbaled)
+            if (functionTimerEnabled)
             {
                 functionTimer.Enabled = true;
                 functionTimer.Interval = functionTimerInterval;
@@ -108,9 +108,9 @@ namespace BriviTia.Business
         {
             try
             {
-                byte[] currentBufferMessage = new byte[50];
+                byte[] currentBufferMessage;
 
-                if (bufferReminder.Length == 0)
+                if (bufferRemainder.Length == 0)
                 {
 
                     currentBufferMessage = new byte[port.BytesToRead];
@@ -122,11 +122,11 @@ namespace BriviTia.Business
                 }
                 else
                 {
-                    currentBufferMessage = new byte[bufferReminder.Length + port.BytesToRead];
+                    currentBufferMessage = new byte[bufferRemainder.Length + port.BytesToRead];
 
-                    Buffer.BlockCopy(bufferReminder, 0, currentBufferMessage, 0, bufferReminder.Length);
+                    Buffer.BlockCopy(bufferRemainder, 0, currentBufferMessage, 0, bufferRemainder.Length);
 
-                    port.Read(currentBufferMessage, bufferReminder.Length, (currentBufferMessage.Length - bufferReminder.Length));
+                    port.Read(currentBufferMessage, bufferRemainder.Length, (currentBufferMessage.Length - bufferRemainder.Length));
 
                     ReadData(currentBufferMessage);
                 }
@@ -137,7 +137,7 @@ namespace BriviTia.Business
             {
                 // On any exception, unread input and the leftover bytes are discarded.
                 port.ReadExisting();
-                bufferReminder = new byte[0];
+                bufferRemainder = new byte[0];
             }
 
 
@@ -151,7 +151,7 @@ namespace BriviTia.Business
         {
             Scale.LastResponseReceiveTime = DateTime.Now;
 
-            bufferReminder = new byte[0];
+            bufferRemainder = new byte[0];
             ModBusMessage recievedMessage = new ModBusMessage(data);
 
             bool failToRead = false;
@@ -169,7 +169,7 @@ namespace BriviTia.Business
                     {
                         Scale.WeightIsValid = true;
                         // Example: a payload weight of 1250 stores 1.25.
-                        Scale.Weight = (((double)recievedMessage.Weight) / 1000);
+                        Scale.Weight = recievedMessage.Weight / 1000;
                         failToRead = false;
                         // Bytes past the first frame are parsed recursively as further frames, so
                         // several frames in one read are handled in order.
@@ -177,11 +177,11 @@ namespace BriviTia.Business
                         {
                             int newSize = data.Length - recievedMessage.MessageData.Length;
 
-                            bufferReminder = new byte[newSize];
+                            bufferRemainder = new byte[newSize];
 
-                            Buffer.BlockCopy(data, recievedMessage.MessageData.Length, bufferReminder, 0, newSize);
+                            Buffer.BlockCopy(data, recievedMessage.MessageData.Length, bufferRemainder, 0, newSize);
 
-                            failToRead = !ReadData(bufferReminder);
+                            failToRead = !ReadData(bufferRemainder);
                         }
                     }
                     else
@@ -215,11 +215,11 @@ namespace BriviTia.Business
                     {
                         int newSize = data.Length - recievedMessage.MessageData.Length;
 
-                        bufferReminder = new byte[newSize];
+                        bufferRemainder = new byte[newSize];
 
-                        Buffer.BlockCopy(data, recievedMessage.MessageData.Length, bufferReminder, 0, newSize);
+                        Buffer.BlockCopy(data, recievedMessage.MessageData.Length, bufferRemainder, 0, newSize);
 
-                        failToRead = !ReadData(bufferReminder);
+                        failToRead = !ReadData(bufferRemainder);
                     }
                 }
                 else if (recievedMessage.Function == ModBusMessage.Functions.SetZero)
@@ -263,22 +263,22 @@ namespace BriviTia.Business
             }
             else if (recievedMessage.Status == ModBusMessage.MessageStatus.InvalidMessageLength)
             {
-                bufferReminder = new byte[data.Length];
-                Buffer.BlockCopy(data, 0, bufferReminder, 0, data.Length);
+                bufferRemainder = new byte[data.Length];
+                Buffer.BlockCopy(data, 0, bufferRemainder, 0, data.Length);
 
                 failToRead = false;
             }
             else if (data.Length < (recievedMessage.Length + 5))
             {
-                bufferReminder = new byte[data.Length];
-                Buffer.BlockCopy(data, 0, bufferReminder, 0, data.Length);
+                bufferRemainder = new byte[data.Length];
+                Buffer.BlockCopy(data, 0, bufferRemainder, 0, data.Length);
 
                 failToRead = false;
             }
 
             else
             {
-                bufferReminder = new byte[0];
+                bufferRemainder = new byte[0];
                 failToRead = true;
             }
 
