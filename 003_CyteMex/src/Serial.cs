@@ -6,9 +6,9 @@ namespace CyteMex
 {
     public class Serial
     {
-        #region Private Member alone
+        #region Private Member
         //Device Infor
-        private string _serianNo = "000000000000";
+        private string _serialNo = "000000000000";
         private string _merchantNo = "000000000000000";
         //Transaction Infor
         private string _terminalNo = "00000000";
@@ -31,8 +31,8 @@ namespace CyteMex
         //Device Infor
         public string DeviceSerialNo
         {
-            get { return _serianNo; }
-            set { _serianNo = value; }
+            get { return _serialNo; }
+            set { _serialNo = value; }
         }
         public string MerchantNo
         {
@@ -187,8 +187,8 @@ namespace CyteMex
         private void myDataReceive(string data)
         {
             int i = -1;
-            char[] spearator = { '|' };
-            String[] strlist = data.Split(spearator);
+            char[] separator = { '|' };
+            String[] strlist = data.Split(separator);
 
             // A reply needs at least 11 pipe-separated fields: type, serial, merchant, terminal,
             // STAN, RRN, status, amount, datetime, PAN, balance. Fields past index 10 are ignored.
@@ -199,7 +199,7 @@ namespace CyteMex
                 // A status field that is not a number reads as -1 (Error).
                 int.TryParse(strlist[0], out ti);
                 _Type = (PaymentType)ti;
-                _serianNo = strlist[1];
+                _serialNo = strlist[1];
                 _merchantNo = strlist[2];
                 _terminalNo = strlist[3];
                 _stan = strlist[4];
@@ -236,7 +236,7 @@ namespace CyteMex
 
             // Negative codes -2 to -6 are local validation failures and never come from the
             // terminal.
-            if (_serianNo.Trim().Length <= 0) { _resCode = -2; _des = "Invalid Device Serial Number"; return flag; }
+            if (_serialNo.Trim().Length <= 0) { _resCode = -2; _des = "Invalid Device Serial Number"; return flag; }
             if (_merchantNo.Trim().Length <= 0) { _resCode = -3; _des = "Invalid Merchant Number"; return flag; }
             if (_terminalNo.Trim().Length <= 0) { _resCode = -4; _des = "Invalid Terminal Number"; return flag; }
             // Amount must be at least 3 characters for Sale and SaleByID; Balance skips the check.
@@ -264,7 +264,7 @@ namespace CyteMex
             // Request layout: serial(12)|merchant
             // length(2)|merchant(15)|terminal(8)|type|amount(12)|saleID length(2)|saleID|. PadLeft
             // never truncates, so longer values go out at full length.
-            string reqStr = _serianNo.PadLeft(12, '0') + "|";
+            string reqStr = _serialNo.PadLeft(12, '0') + "|";
             reqStr += _merchantNo.Trim().Length.ToString().PadLeft(2, '0') + "|";
             reqStr += _merchantNo.Trim().PadLeft(15, '0') + "|";
             reqStr += _terminalNo.Trim().PadLeft(8, '0') + "|";
@@ -305,13 +305,10 @@ namespace CyteMex
         #region Private Serial Field
         private SerialPortInterface _serial;
 
-        /// <summary>
-        /// new Handshake() and new Parity() are the zero values of these enums, None for both.
-        /// </summary>
-        private System.IO.Ports.Handshake _handshake = new Handshake();
+        private System.IO.Ports.Handshake _handshake = Handshake.None;
         private int _baudRate = 115200;
         private int _dataBits = 8;
-        private System.IO.Ports.Parity _parity = new Parity();
+        private System.IO.Ports.Parity _parity = Parity.None;
         private string _portName = "COM3";
 
         public enum PaymentType : int
@@ -335,7 +332,7 @@ namespace CyteMex
         private System.IO.Ports.Parity _parity;
         private string _portName = "COM3";
         private System.IO.Ports.StopBits _stopBits = System.IO.Ports.StopBits.One;
-        private string tString = string.Empty;
+        private string receivedText = string.Empty;
         private char _terminator = '#';
 
         public delegate void DataReceivedEventHandler(string data);
@@ -409,14 +406,14 @@ namespace CyteMex
 
         public void Send(byte[] data)
         {
-            tString = "";
+            receivedText = "";
             _serialPort.Write(data, 0, data.Length);
         }
 
         public bool Send(string data)
         {
             bool flag = false;
-            tString = "";
+            receivedText = "";
             if (_serialPort.IsOpen)
             {
                 _serialPort.Write(data);
@@ -430,23 +427,23 @@ namespace CyteMex
         {
             // The buffer is sized to the full read buffer; Read returns only the bytes currently
             // available, and only that count is decoded.
-            byte[] utf8Bytes = new byte[_serialPort.ReadBufferSize];
-            int i = _serialPort.Read(utf8Bytes, 0, utf8Bytes.Length);
+            byte[] readBytes = new byte[_serialPort.ReadBufferSize];
+            int i = _serialPort.Read(readBytes, 0, readBytes.Length);
             // Replies can arrive split over several DataReceived calls, so chunks accumulate here
             // until a '#' shows up. Send clears this buffer, so a partial reply still pending when
             // a new request goes out is discarded.
-            tString += Encoding.ASCII.GetString(utf8Bytes, 0, i);
+            receivedText += Encoding.ASCII.GetString(readBytes, 0, i);
 
-            if (tString.IndexOf(_terminator) > -1)
+            if (receivedText.IndexOf(_terminator) > -1)
             {
                 // Only the text before the first '#' is passed on; anything after it in the same
-                // buffer is dropped when tString is cleared, so a reply that starts in the same
+                // buffer is dropped when receivedText is cleared, so a reply that starts in the same
                 // read as the previous terminator loses its head.
-                string tCode = tString.Substring(0, tString.IndexOf(_terminator));
+                string reply = receivedText.Substring(0, receivedText.IndexOf(_terminator));
                 // Raised on the SerialPort's worker thread with no subscriber check; handlers run
                 // off the caller's thread.
-                OnReceive(tCode);
-                tString = "";
+                OnReceive(reply);
+                receivedText = "";
             }
         }
     }
