@@ -179,16 +179,16 @@ namespace CydaLin
 
                 // SqlClient cuts input values longer than the declared sizes, 250, 30, 25 and 255
                 // characters, down to those sizes.
-                SqlParameter selectCommand = new SqlParameter("@Select", SqlDbType.NVarChar, 250) { Value = "Select Top 100 " },
-                    eanCodeCommand = new SqlParameter("@Ean_Code", SqlDbType.NVarChar, 30) { Value = txtEANCode.Text.Trim() },
-                    specCodeCommand = new SqlParameter("@Spec_Code", SqlDbType.NVarChar, 25) { Value = txtSpecCode.Text.Trim() },
-                    nameCommand = new SqlParameter("@Name", SqlDbType.NVarChar, 255) { Value = txtName.Text.Trim() };
+                SqlParameter selectParameter = new SqlParameter("@Select", SqlDbType.NVarChar, 250) { Value = "Select Top 100 " },
+                    eanCodeParameter = new SqlParameter("@Ean_Code", SqlDbType.NVarChar, 30) { Value = txtEANCode.Text.Trim() },
+                    specCodeParameter = new SqlParameter("@Spec_Code", SqlDbType.NVarChar, 25) { Value = txtSpecCode.Text.Trim() },
+                    nameParameter = new SqlParameter("@Name", SqlDbType.NVarChar, 255) { Value = txtName.Text.Trim() };
 
 
-                _myCommand.Parameters.Add(selectCommand);
-                _myCommand.Parameters.Add(eanCodeCommand);
-                _myCommand.Parameters.Add(specCodeCommand);
-                _myCommand.Parameters.Add(nameCommand);
+                _myCommand.Parameters.Add(selectParameter);
+                _myCommand.Parameters.Add(eanCodeParameter);
+                _myCommand.Parameters.Add(specCodeParameter);
+                _myCommand.Parameters.Add(nameParameter);
 
                 var dataAdapter = new SqlDataAdapter();
                 dataAdapter.SelectCommand = _myCommand;

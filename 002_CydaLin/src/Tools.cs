@@ -124,8 +124,7 @@ namespace CydaLin
         public static string GetTimeNow()
         {
             // The invariant short time pattern is 24-hour, so 2:05 PM gives "14:05".
-            var time = DateTime.Now.ToString("t", CultureInfo.InvariantCulture);
-            return time;
+            return DateTime.Now.ToString("t", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
