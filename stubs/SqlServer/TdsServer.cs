@@ -1,5 +1,5 @@
 // Stand-in for SQL Server holding the shop's database, a host program that can't be had here.
-// A TDS 7.4 server on loopback doing only what the goods search of 002_CydaLin needs: PRELOGIN
+// A TDS 7.4 server on loopback doing only what the goods search of CydaLin needs: PRELOGIN
 // (answered with encryption NOT_SUP, so no TLS), LOGIN7 (LOGINACK, DONE) and the RPC call of
 // sp_tblGoods_SelectAll, answered from goods.txt. Any other request gets an ERROR token.
 // Usage: SqlServer <port>
